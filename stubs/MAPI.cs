@@ -1,0 +1,23 @@
+// Stand-in for SendFileTo.MAPI, the outside class over Windows' Simple MAPI mail service, which
+// no registry serves and which this machine lacks. It has only the members that the library
+// calls, and keeps what it is given, as the real class does before a send.
+using System.Collections.Generic;
+
+namespace SendFileTo
+{
+    public class MAPI
+    {
+        public List<string> Attachments = new List<string>();
+        public List<string> RecipientsTo = new List<string>();
+
+        public void AddAttachment(string strAttachmentFileName)
+        {
+            Attachments.Add(strAttachmentFileName);
+        }
+
+        public void AddRecipientTo(string email)
+        {
+            RecipientsTo.Add(email);
+        }
+    }
+}
