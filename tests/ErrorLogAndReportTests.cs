@@ -38,30 +38,26 @@ namespace ErrorLogAndReportTests
             return File.Exists(path) ? File.ReadAllText(path) : "";
         }
 
-        static Dictionary<string, List<string>> ReadZip(string path)
+        static List<KeyValuePair<string, string>> ReadZip(string path)
         {
-            var entries = new Dictionary<string, List<string>>();
+            var entries = new List<KeyValuePair<string, string>>();
             using (var zip = new ZipFile(path))
             {
                 foreach (ZipEntry entry in zip)
                 {
                     using (var reader = new StreamReader(zip.GetInputStream(entry)))
                     {
-                        if (!entries.ContainsKey(entry.Name))
-                        {
-                            entries[entry.Name] = new List<string>();
-                        }
-                        entries[entry.Name].Add(reader.ReadToEnd());
+                        entries.Add(new KeyValuePair<string, string>(entry.Name, reader.ReadToEnd()));
                     }
                 }
             }
             return entries;
         }
 
-        static void AssertZipHolds(Dictionary<string, List<string>> entries, string file)
+        static void AssertZipHolds(List<KeyValuePair<string, string>> entries, string file)
         {
             string name = file.Substring(file.LastIndexOfAny(new[] { '/', '\\' }) + 1);
-            Assert.Contains(entries, e => e.Key.EndsWith("/" + name) && e.Value.Contains(File.ReadAllText(file)));
+            Assert.Contains(entries, e => e.Key.EndsWith("/" + name) && e.Value == File.ReadAllText(file));
         }
 
         // Calls EmailSupport while a timer reads the question box and clicks the button named by answer.
@@ -168,8 +164,7 @@ namespace ErrorLogAndReportTests
         [Fact]
         public void CollectLocalLogs_TakesUsbLogsAndTheToolbarsVirtualizedCopy()
         {
-            string root = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Roaming)))));
-            string usb = Path.Combine(root, "USB");
+            string usb = Path.Combine(Desktop, "USB");
             var usbLogs = new[] { "IxdeTroSuiteMainAppLog.txt", "KeyPadIEToolbarLog.txt", "RegAppLog.txt" }.Select(name => usb + @"\" + name).ToList();
             foreach (string file in usbLogs)
             {
@@ -185,7 +180,7 @@ namespace ErrorLogAndReportTests
             var entries = ReadZip(Desktop + @"\usb.zip");
             usbLogs.ForEach(file => AssertZipHolds(entries, file));
             AssertZipHolds(entries, Log(AppClient.KeyPadIEToolbar));
-            Assert.Equal(ToolbarInLocalLow, entries.Values.Any(contents => contents.Contains("virtualized toolbar log")));
+            Assert.Equal(ToolbarInLocalLow, entries.Any(e => e.Value == "virtualized toolbar log"));
         }
 
         [Fact]
