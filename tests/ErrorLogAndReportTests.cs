@@ -57,7 +57,8 @@ namespace ErrorLogAndReportTests
         static void AssertZipHolds(List<KeyValuePair<string, string>> entries, string file)
         {
             string name = file.Substring(file.LastIndexOfAny(new[] { '/', '\\' }) + 1);
-            Assert.Contains(entries, e => e.Key.EndsWith("/" + name) && e.Value == File.ReadAllText(file));
+            string content = File.ReadAllText(file);
+            Assert.Contains(entries, e => e.Key.EndsWith("/" + name) && e.Value == content);
         }
 
         // Calls EmailSupport while a timer reads the question box and clicks the button named by answer.
