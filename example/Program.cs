@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using SelvaLix;
+using SendFileTo;
 
 namespace Example
 {
@@ -35,6 +36,12 @@ namespace Example
             ErrorLogAndReport.EmailSupport(ErrorLogAndReport.AppClient.IxdeTroMain, texts[texts.Length - 1],
                 "The example reports its last text.", "support@example.com", HiddenDir);
             Console.WriteLine("Error report asked for.");
+            if (MAPI.LastPopup != null)
+            {
+                // The MAPI stand-in keeps the draft that a mail client would show.
+                Console.WriteLine("Mail draft to " + string.Join(", ", MAPI.LastPopup.RecipientsTo) + ", \"" +
+                    MAPI.LastPopup.Subject + "\", attached: " + string.Join(", ", MAPI.LastPopup.Attachments));
+            }
         }
     }
 }

@@ -43,11 +43,11 @@ namespace SelvaLix
                     case AppClient.KeyPadIEToolbar:
                         theAppDataDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                         // Major version 6 and above is Vista or later, where the toolbar's data
-                        // goes under a LocalLow folder beneath the roaming app data path.
+                        // goes under the LocalLow folder beside the roaming app data folder.
                         if (Environment.OSVersion.Version.Major > 5)
                         {
                             //vista or greater should go in locallow
-                            theAppDataDir = StringFunctions.AddSlash(StringFunctions.AddSlash(theAppDataDir) + "LocalLow") + "KeyPadIEToolbar";
+                            theAppDataDir = StringFunctions.AddSlash(StringFunctions.AddSlash(Path.GetDirectoryName(theAppDataDir)) + "LocalLow") + "KeyPadIEToolbar";
                             if (!Directory.Exists(theAppDataDir))
                             {
                                 // Each branch creates its folder here, so callers can write into
@@ -180,13 +180,15 @@ namespace SelvaLix
                             theSubject = "Error Report for version" + Application.ProductVersion.ToString();
                             break;
                     }
-                    int printInfo=-1;
+                    // The mail client's draft carries the logs; the mailto link is the fallback
+                    // when it cannot be opened.
+                    int printInfo = theMapi.SendMailPopup(theSubject, theBody);
                     if (printInfo != 0)
                     {
                         theBody = (theBody + lastErr).Replace(@"F:\Documents for Alex\Visual Studio 2008\Projects\IxdeTro KeyPad New UI", "");
-                        // The body is URI-escaped so line breaks and spaces survive inside the
-                        // mailto link.
-                        theBody = Uri.EscapeUriString(theBody);
+                        // The body is escaped as data so line breaks, spaces, '&' and '#' survive
+                        // inside the mailto link.
+                        theBody = Uri.EscapeDataString(theBody);
                         // The default mail handler opens a draft; the user still has to send it.
                         System.Diagnostics.Process.Start("mailto:" + mailrecip + "?subject=" + theSubject + "&body=" + theBody);
                     }
@@ -295,9 +297,8 @@ namespace SelvaLix
                     s.SetLevel(9); // 0-9, 9 being the highest level of compression
                     foreach (string curFile in fileLst)
                     {
-                        int strip = Directory.GetParent(Directory.GetParent(curFile).ToString()).ToString().Length;
-                        //get just the filename and parent folder to mimic the folder structure
-                        string fileToAdd = curFile.Remove(0, strip + 1);
+                        //get just the filename and parent folder to mimic the folder structure (just the filename at a drive root)
+                        string fileToAdd = Path.Combine(Path.GetFileName(Path.GetDirectoryName(curFile)), Path.GetFileName(curFile));
                         ZipEntry entry = new ZipEntry(fileToAdd);
                         s.PutNextEntry(entry);
                         using (FileStream fs = File.OpenRead(curFile))

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using ICSharpCode.SharpZipLib.Zip;
 using SelvaLix;
+using SendFileTo;
 using Xunit;
 using AppClient = SelvaLix.ErrorLogAndReport.AppClient;
 
@@ -24,7 +25,7 @@ namespace ErrorLogAndReportTests
         static string ExpectedDir(AppClient client)
         {
             return client == AppClient.KeyPadIEToolbar && ToolbarInLocalLow
-                ? Roaming + @"\LocalLow\KeyPadIEToolbar"
+                ? Path.GetDirectoryName(Roaming) + @"\LocalLow\KeyPadIEToolbar"
                 : Roaming + @"\IxdeTro Privacy Suite";
         }
 
@@ -54,11 +55,12 @@ namespace ErrorLogAndReportTests
             return entries;
         }
 
+        // Each file is zipped under its parent folder's name and its own name.
         static void AssertZipHolds(List<KeyValuePair<string, string>> entries, string file)
         {
-            string name = file.Substring(file.LastIndexOfAny(new[] { '/', '\\' }) + 1);
+            string name = (Path.GetFileName(Path.GetDirectoryName(file)) + "/" + Path.GetFileName(file)).Replace('\\', '/');
             string content = File.ReadAllText(file);
-            Assert.Contains(entries, e => e.Key.EndsWith("/" + name) && e.Value == content);
+            Assert.Contains(entries, e => e.Key == name && e.Value == content);
         }
 
         // Calls EmailSupport while a timer reads the question box and clicks the button named by answer.
@@ -135,13 +137,21 @@ namespace ErrorLogAndReportTests
         }
 
         [Fact]
-        public void EmailSupport_AsksWithTheMessage_AndNoOpensAndLogsNothing()
+        public void EmailSupport_AsksWithTheMessage_NoSendsNothing_YesOpensADraftWithTheLogs()
         {
-            string before = ReadOrEmpty(Log(AppClient.IxdeTroMain));
+            ErrorLogAndReport.WriteDataToAppLog("main entry", AppClient.IxdeTroMain);
+            ErrorLogAndReport.WriteDataToAppLog("toolbar entry", AppClient.KeyPadIEToolbar);
+            string before = File.ReadAllText(Log(AppClient.IxdeTroMain));
 
             Assert.Equal(new[] { "Error Report", "Disk full. Would you like to report this via Email?" }, AnswerQuestion("Disk full.", "No"));
             Assert.Equal(new[] { "Error Report", "An Error has occurred." }, AnswerQuestion("", "No"));
-            Assert.Equal(before, ReadOrEmpty(Log(AppClient.IxdeTroMain)));
+            Assert.Null(MAPI.LastPopup);
+
+            AnswerQuestion("Disk full.", "Yes");
+            Assert.Equal(new[] { Log(AppClient.IxdeTroMain), Log(AppClient.KeyPadIEToolbar) }, MAPI.LastPopup.Attachments);
+            Assert.Equal(new[] { "support@example.com" }, MAPI.LastPopup.RecipientsTo);
+            Assert.Equal("Error Report for version" + Application.ProductVersion, MAPI.LastPopup.Subject);
+            Assert.Equal(before, File.ReadAllText(Log(AppClient.IxdeTroMain)));
         }
 
         [Fact]
@@ -165,7 +175,8 @@ namespace ErrorLogAndReportTests
         [Fact]
         public void CollectLocalLogs_TakesUsbLogsAndTheToolbarsVirtualizedCopy()
         {
-            string usb = Path.Combine(Desktop, "USB");
+            // Under Mono the USB logs are files named "USB\<log>" in /tmp, one folder below the root.
+            string usb = "/tmp/ErrorLogAndReportTests-USB";
             var usbLogs = new[] { "IxdeTroSuiteMainAppLog.txt", "KeyPadIEToolbarLog.txt", "RegAppLog.txt" }.Select(name => usb + @"\" + name).ToList();
             foreach (string file in usbLogs)
             {
@@ -182,6 +193,7 @@ namespace ErrorLogAndReportTests
             usbLogs.ForEach(file => AssertZipHolds(entries, file));
             AssertZipHolds(entries, Log(AppClient.KeyPadIEToolbar));
             Assert.Equal(ToolbarInLocalLow, entries.Any(e => e.Value == "virtualized toolbar log"));
+            usbLogs.ForEach(File.Delete);
         }
 
         [Fact]
