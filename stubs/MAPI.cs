@@ -13,7 +13,6 @@ namespace SendFileTo
         public List<string> Attachments = new List<string>();
         public List<string> RecipientsTo = new List<string>();
         public string Subject;
-        public string Body;
 
         public void AddAttachment(string strAttachmentFileName)
         {
@@ -28,7 +27,6 @@ namespace SendFileTo
         public int SendMailPopup(string strSubject, string strBody)
         {
             Subject = strSubject;
-            Body = strBody;
             LastPopup = this;
             return 0;
         }

@@ -175,7 +175,7 @@ namespace ErrorLogAndReportTests
         [Fact]
         public void CollectLocalLogs_TakesUsbLogsAndTheToolbarsVirtualizedCopy()
         {
-            // Under Mono the USB logs are files named "USB\<log>" in /tmp, one folder below the root.
+            // Under Mono the USB logs are files named "ErrorLogAndReportTests-USB\<log>" in /tmp, one folder below the root.
             string usb = "/tmp/ErrorLogAndReportTests-USB";
             var usbLogs = new[] { "IxdeTroSuiteMainAppLog.txt", "KeyPadIEToolbarLog.txt", "RegAppLog.txt" }.Select(name => usb + @"\" + name).ToList();
             foreach (string file in usbLogs)
