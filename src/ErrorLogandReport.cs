@@ -174,10 +174,10 @@ namespace SelvaLix
                     switch (theClient)
                     {
                         case AppClient.IxdeTroMain:
-                            theSubject = "Error Report for version" + Application.ProductVersion.ToString();
+                            theSubject = "Error Report for version" + Application.ProductVersion;
                             break;
                         case AppClient.KeyPadIEToolbar:
-                            theSubject = "Error Report for version" + Application.ProductVersion.ToString();
+                            theSubject = "Error Report for version" + Application.ProductVersion;
                             break;
                     }
                     // The mail client's draft carries the logs; the mailto link is the fallback
@@ -362,10 +362,9 @@ namespace SelvaLix
                 }
             }
             string toRet = StringFunctions.AddSlash(newTestPath) + @"Local\Microsoft\Windows\Temporary Internet Files\Virtualized\";
-            string toCombine = curFile;
             // Only the first colon is removed, so "C:\Users\x\log.txt" is appended as
             // "C\Users\x\log.txt" under the Virtualized folder.
-            string newCombine = toCombine.Remove(toCombine.IndexOf(':'), 1);
+            string newCombine = curFile.Remove(curFile.IndexOf(':'), 1);
             toRet = StringFunctions.AddSlash(toRet) + newCombine;
             return toRet;
         }
