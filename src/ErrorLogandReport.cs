@@ -182,8 +182,8 @@ namespace SelvaLix
                     }
                     // The mail client's draft carries the logs; the mailto link is the fallback
                     // when it cannot be opened.
-                    int printInfo = theMapi.SendMailPopup(theSubject, theBody);
-                    if (printInfo != 0)
+                    int popupResult = theMapi.SendMailPopup(theSubject, theBody);
+                    if (popupResult != 0)
                     {
                         theBody = (theBody + lastErr).Replace(@"F:\Documents for Alex\Visual Studio 2008\Projects\IxdeTro KeyPad New UI", "");
                         // The body is escaped as data so line breaks, spaces, '&' and '#' survive
